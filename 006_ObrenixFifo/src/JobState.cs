@@ -1,0 +1,3 @@
+namespace Obrenix.Fifo;
+
+enum JobState { Queued, Running }
