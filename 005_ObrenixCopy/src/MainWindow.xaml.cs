@@ -596,7 +596,7 @@ public partial class MainWindow : Window
             foreach (FileInfo f in di.EnumerateFiles())
             {
                 if ((f.Attributes & (FileAttributes.System | FileAttributes.ReparsePoint)) != 0) continue;
-                entries.Add(new LocalEntry { Name = f.Name, FullPath = f.FullName, Size = (ulong)f.Length, Modified = f.LastWriteTime });
+                entries.Add(new LocalEntry { Name = f.Name, FullPath = f.FullName, Size = f.Length, Modified = f.LastWriteTime });
             }
             // Folders first, then by name (case-insensitive).
             LocalList.ItemsSource = entries

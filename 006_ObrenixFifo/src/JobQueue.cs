@@ -96,7 +96,7 @@ internal sealed class JobQueue
             }
             else
             {
-                job.State = JobState.Queued;
+                job.State = JobState.Waiting;
                 job.Requested = DateTime.UtcNow;
                 job.Started = null;
                 _queued.Add(job);
@@ -335,7 +335,7 @@ internal sealed class JobQueue
         var o = JobJson(j);
         var now = DateTime.UtcNow;
         var tickNow = Environment.TickCount64;
-        o["state"] = j.State == JobState.Queued ? "queued" : "running";
+        o["state"] = j.State == JobState.Waiting ? "queued" : "running";
         o["phase"] = j.Phase;
         o["place"] = j.Place;
         o["waitingFor"] = j.WaitingFor;

@@ -116,7 +116,7 @@ static partial class Program
         ["buyUrl"] = "https://shop.example/premium"
       };
       o["processes"] = new JsonArray(processes.Scan()
-        .Select(p => new JsonObject { ["app"] = p.App, ["pid"] = p.Pid }).ToArray());
+        .Select(p => new JsonObject { ["app"] = p.Name, ["pid"] = p.Id }).ToArray());
       return Json(o);
     });
     app.MapGet("/api/months", () => Json(new JsonArray(audit.Months().Select(m => (JsonNode)m).ToArray())));

@@ -1,3 +1,0 @@
-namespace Obrenix.Fifo;
-
-enum JobState { Queued, Running }
