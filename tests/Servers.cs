@@ -29,6 +29,8 @@ static class Built
 
     public static string Fifo => Program("006_ObrenixFifo", "obrenix-fifo");
     public static string Mcp => Program("003_ObrenixMcp", "obrenix-mcp");
+    public static string ObrenixStub => Path.Combine(Root, "stubs", "obrenix", "bin", Config, "net10.0", "obrenix");
+    public static string ClaudeStubFolder => Path.Combine(Root, "stubs", "claude", "bin", Config, "net10.0");
 
     public static string TempDir()
     {
