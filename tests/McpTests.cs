@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Obrenix.Tray;
 
 namespace Obrenix.Tests;
 
@@ -161,6 +162,11 @@ public class McpTests
         using var client = new QueueClient();
         Assert.False((bool)client.Welcome["queue"]!);
         Assert.Contains("premium key is needed", (string?)client.Welcome["reason"]);
+        using (var tray = new FifoClient())
+        {
+            tray.Start();
+            Assert.Equal("Trial ended: jobs are not queued", TrayTests.WaitSnapshot(tray, s => s.Problem != null && !s.Problem.Contains("not running")).Problem);
+        }
 
         using var mcp = new McpServer();
         var (_, text) = mcp.Tool("obrenix_activity", new JsonObject());

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Obrenix.Tray;
+
+public partial class App : Application
+{
+}
