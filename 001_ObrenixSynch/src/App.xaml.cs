@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Obrenix.Synch;
+
+public partial class App : Application
+{
+}
