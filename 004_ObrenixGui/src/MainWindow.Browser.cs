@@ -308,7 +308,7 @@ public partial class MainWindow
 
     private async Task AddToArchiveAsync(string archive, string[] inputs, string prefix)
     {
-        if (_busy || !LicenseAllows(update: true)) return;
+        if (_busy || !LicenseAllows(needsPro: true)) return;
         // Paths that no longer exist are dropped first, so a drop made up only of vanished paths
         // gets the message below.
         inputs = [.. inputs.Where(p => File.Exists(p) || Directory.Exists(p))];

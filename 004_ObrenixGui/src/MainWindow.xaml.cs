@@ -66,12 +66,12 @@ public partial class MainWindow : Window
 
     /// <summary>Before an action: the licence gate. State 4 still allows actions that do not
     /// compress. True when the action may run.</summary>
-    private bool LicenseAllows(bool compress = false)
+    private bool LicenseAllows(bool needsPro = false)
     {
         // Installed key states 2 and up block actions. State 4 is the one exception: it still lets
         // a non-compressing action run. So extraction and testing pass at 4, but compression needs
         // a state below 2.
-        bool allowed() => _licenseState < Activated || (!compress && _licenseState == 4);
+        bool allowed() => _licenseState < Activated || (!needsPro && _licenseState == 4);
         if (allowed()) return true;
         Append("Blocked: " + LicenseText.Text);
         License_Click(this, new()); // show why and where to enter a key

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Obrenix.Gui;
+
+public partial class App : Application
+{
+}
