@@ -110,7 +110,7 @@ sealed class QueueClient : IDisposable
 
     public JsonObject Read() => (JsonObject)JsonNode.Parse(_in.ReadLine() ?? throw new EndOfStreamException())!;
 
-    public JsonObject Request(long id, string target, params string[] devices) => Request(id, "Compressing", target, devices)!;
+    public JsonObject Request(long id, string target) => Request(id, "Compressing", target, [])!;
 
     /// <summary>Asks for a job; the answer (go or queued) is read unless the job says it is already running.</summary>
     public JsonObject? Request(long id, string verb, string target, string[] devices, bool cpu = true, bool running = false)
