@@ -107,7 +107,9 @@ public class FifoTests
             var recent = FifoServer.WaitStatus(s => s["recent"]!.AsArray().Count > 0)["recent"]!.AsArray();
             Assert.Equal("cancelled", (string?)recent.Single()!["result"]);
             running.End(1);
-            FifoServer.WaitStatus(s => s["recent"]!.AsArray().Count == 2);
+            running.Request(2, @"C:\Users\Jürgen\R&D docs");
+            running.End(2);
+            FifoServer.WaitStatus(s => s["recent"]!.AsArray().Count == 3);
 
             var month = DateTime.UtcNow.ToString("yyyy-MM");
             Assert.Equal(month, (string?)JsonNode.Parse(FifoServer.Http.GetStringAsync("api/months").Result)!.AsArray()[0]);
@@ -115,7 +117,7 @@ public class FifoTests
             {
                 for (var i = 0; ; i++)
                 {
-                    var rows = JsonNode.Parse(FifoServer.Http.GetStringAsync($"api/history?month={month}&q={q}").Result)!.AsArray();
+                    var rows = JsonNode.Parse(FifoServer.Http.GetStringAsync($"api/history?month={month}&q={Uri.EscapeDataString(q)}").Result)!.AsArray();
                     if (rows.Count > 0 || i == 50) return rows;
                     Thread.Sleep(100);
                 }
@@ -123,10 +125,11 @@ public class FifoTests
             var found = History("cancel-me cancelled");
             Assert.Equal("cancelled", (string?)found.Single()!["result"]);
             Assert.Empty(History("cancel-me ok"));
+            Assert.Equal("ok", (string?)History(@"Users\Jürgen R&D").Single()!["result"]);
             Assert.Equal(400, (int)FifoServer.Http.GetAsync("api/history?month=bad").Result.StatusCode);
         }
         using (var again = new FifoServer(data))
-            Assert.Equal(2, FifoServer.Status()["recent"]!.AsArray().Count);
+            Assert.Equal(3, FifoServer.Status()["recent"]!.AsArray().Count);
     }
 
     [Fact]

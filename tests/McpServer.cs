@@ -14,9 +14,12 @@ sealed class McpServer : IDisposable
     public readonly List<JsonObject> Notifications = new();
     int _nextId;
 
-    public McpServer()
+    /// <summary>With a copy of the server, that copy runs without OBRENIX_PATH.</summary>
+    public McpServer(string? copy = null)
     {
-        Process = Process.Start(Info(Home))!;
+        var info = Info(Home);
+        if (copy != null) { info.FileName = copy; info.Environment.Remove("OBRENIX_PATH"); }
+        Process = Process.Start(info)!;
         new Thread(() =>
         {
             while (Process.StandardOutput.ReadLine() is { } line)

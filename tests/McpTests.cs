@@ -68,6 +68,20 @@ public class McpTests
     }
 
     [Fact]
+    public void EngineBesideTheServersFolderIsFound()
+    {
+        var parent = Built.TempDir();
+        Directory.CreateDirectory(Path.Combine(parent, "mcp"));
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Built.ObrenixStub)!))
+            File.Copy(file, Path.Combine(parent, Path.GetFileName(file)));
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Built.Mcp)!))
+            File.Copy(file, Path.Combine(parent, "mcp", Path.GetFileName(file)));
+        using var mcp = new McpServer(Path.Combine(parent, "mcp", "obrenix-mcp"));
+        var (error, text) = mcp.Tool("obrenix_version", new JsonObject());
+        Assert.False(error, text);
+    }
+
+    [Fact]
     public void GatedToolAnswersTheRefusal()
     {
         using var mcp = new McpServer();

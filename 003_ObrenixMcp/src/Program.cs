@@ -364,12 +364,13 @@ static class Program
         var fromEnv = Environment.GetEnvironmentVariable("OBRENIX_PATH");
         if (!string.IsNullOrEmpty(fromEnv)) candidates.Add(fromEnv);
         var dir = AppContext.BaseDirectory.TrimEnd('\\', '/');
+        var exe = OperatingSystem.IsWindows() ? "obrenix.exe" : "obrenix";
         // Beside this server's parent folder first, then in its own folder, then a development
         // build two levels up.
-        candidates.Add(Path.Combine(Path.GetDirectoryName(dir) ?? dir, "obrenix.exe"));
-        candidates.Add(Path.Combine(dir, "obrenix.exe"));
-        candidates.Add(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(dir) ?? dir) ?? dir, "x64", "Release", "obrenix.exe"));
-        candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "OBRENIX", "obrenix.exe"));
+        candidates.Add(Path.Combine(Path.GetDirectoryName(dir) ?? dir, exe));
+        candidates.Add(Path.Combine(dir, exe));
+        candidates.Add(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(dir) ?? dir) ?? dir, "x64", "Release", exe));
+        candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "OBRENIX", exe));
         foreach (var candidate in candidates)
             if (File.Exists(candidate)) return _obrenix = candidate;
         foreach (var folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
@@ -1405,7 +1406,7 @@ static class Program
                     using var reader = new StreamReader(stream, Encoding.UTF8, false, 1024, leaveOpen: true);
                     // The request line is read and ignored; a client that sends nothing gets the
                     // answer after the 2 s read timeout ends ReadLine.
-                    reader.ReadLine();
+                    try { reader.ReadLine(); } catch (IOException) { }
                     using var w = new StreamWriter(stream, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
                     w.WriteLine(StatusJson().ToJsonString());
                 }

@@ -105,7 +105,8 @@ sealed class AuditLog : IDisposable
             if (JobQueue.Str(e, "event") != "finished") continue;
             if (words.Length > 0)
             {
-                var text = e.ToJsonString();
+                // The words are matched against the string values as they read, not the escaped JSON.
+                var text = string.Join('\n', e.Select(p => p.Value is JsonValue v && v.TryGetValue<string>(out var s) ? s : ""));
                 if (!words.All(w => text.Contains(w, StringComparison.OrdinalIgnoreCase))) continue;
             }
             matched.Add(e);
