@@ -20,7 +20,7 @@ public class CopySettingsTests
 
             var loaded = CopySettings.Load();
             Assert.Equal("/data", loaded.LocalFolder);
-            Assert.Equal("1234", loaded.Pins["OFFICE"]);
+            Assert.Equal("1234", loaded.Pins["office"]);
             Assert.Equal("127.0.0.1", loaded.Addresses["OFFICE"]);
 
             File.WriteAllText(file, "{ not json");

@@ -51,6 +51,9 @@ public partial class MainWindow : Window
         RefreshLicense();
         RefreshSignBox();
         InitMcpTab();
+        // The Licence tab builds its panel when it is first shown, as the Licence... button does.
+        Tabs.SelectionChanged += (_, _) => { if (Tabs.SelectedItem == LicenseTab) CreateLicensePanel(); };
+        UpdateTitle();
         // The Explorer verbs (/c, /x, /backup and the rest) follow the program's path.
         Loaded += async (_, _) => await HandleCommandLine(Environment.GetCommandLineArgs().Skip(1).ToArray());
     }

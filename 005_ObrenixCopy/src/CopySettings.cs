@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Obrenix.Copy;
 
@@ -25,9 +26,12 @@ public sealed class CopySettings
 
     public string LocalFolder { get; set; } = "";
     /// <summary>
-    /// Keys compare case-insensitively; this comparer is lost when the JSON is read back.
+    /// Keys compare case-insensitively; the JSON is read back into these dictionaries, which keeps
+    /// the comparer.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> Pins { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> Addresses { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     public static CopySettings Load()
