@@ -246,7 +246,10 @@ public partial class MainWindow : Window
         await CompareAsync();                     // recompares with the new settings
     }
 
-    private void Exclude_LostFocus(object sender, RoutedEventArgs e) => Options_Changed(sender, e);
+    private void Exclude_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (OptionsKey() != _comparedKey) Options_Changed(sender, e);
+    }
 
     private void View_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
@@ -761,8 +764,12 @@ public partial class MainWindow : Window
                 side == 0 ? MessageBoxImage.Warning : MessageBoxImage.Question) != MessageBoxResult.OK) return;
 
         string paths = string.Join("\n", items.Select(n => n.Rel));
+        // Busy while the delete runs, so no compare or close uses the handle meanwhile.
+        SetBusy(true);
         int rc = await Task.Run(() => Native.mc_synch_delete(_h, side, paths));
         string err = rc != 0 ? Native.LastError() : "";
+        SetBusy(false);
+        if (_closeAfterJob) { Close(); return; }
         // The lists are recompared before the error is shown, so the panels show what was actually
         // deleted.
         await CompareAsync();

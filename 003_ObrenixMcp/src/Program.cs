@@ -1036,7 +1036,8 @@ static class Program
                     // Lines with '%' are progress redraws; they are left out so the log stays
                     // readable.
                     _receiver.ErrorDataReceived += (_, e) => { if (e.Data != null && !e.Data.Contains('%')) lock (ReceiverLock) AppendReceiverLog(e.Data.Trim()); };
-                    _receiver.Start();
+                    // A receiver that cannot start is not kept, so later calls find none.
+                    try { _receiver.Start(); } catch { _receiver = null; throw; }
                     _receiver.BeginOutputReadLine();
                     _receiver.BeginErrorReadLine();
                 }
@@ -1464,9 +1465,10 @@ static class Program
         }
         using var p = Process.Start(start);
         if (p == null) return "could not start";
-        // Reading stdout to end before stderr can stall if the tool fills the stderr pipe first;
-        // output is read before WaitForExit so the process cannot block on a full pipe.
-        var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        // Standard error is read alongside standard output, and both before WaitForExit, so the
+        // process cannot block on a full pipe.
+        var error = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEnd() + error.Result;
         p.WaitForExit(30000);
         // ExitCode throws if the process has not exited within the 30 s wait.
         return (p.ExitCode == 0 ? "ok: " : "failed: ") + output.Trim();

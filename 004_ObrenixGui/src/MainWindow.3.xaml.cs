@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         for (int i = 0; i < folders.Length; i++)
         {
             var folder = folders[i];
-            var leaf = Path.GetFileName(folder);
+            var leaf = Path.GetFileName(folder.TrimEnd('\\', '/'));
             var archive = Path.Combine(target, leaf + ".obrenix");
             _backupCurrent = leaf;
             BackupStatus.Text = $"Folder {i + 1} of {folders.Length}: {leaf} -> {archive}";

@@ -354,6 +354,8 @@ public partial class MainWindow
         }
 
         var opt = await BuildOptionsAsync(archive);
+        // A job started while the question or the options were awaited holds the screen now.
+        if (_busy) return;
 
         SetBusy(true);
         Append($"Adding {inputs.Length} item(s) to {where} in {archive} (level {opt.Level})...");

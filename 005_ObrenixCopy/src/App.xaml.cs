@@ -51,8 +51,9 @@ public partial class App : Application
             // Only the first line of the message goes to the window; the full text is in the log
             // file.
             var firstLine = (ex?.Message ?? "unknown error").Split('\n')[0].Trim();
-            (Current?.MainWindow as MainWindow)?.ReportError(
-                "Unexpected error: " + firstLine + " (details in copy-crash.log and the Windows Application event log, source OBRENIX)");
+            // The window is reached on its own thread, as the crash may come from another one.
+            Current?.Dispatcher.Invoke(() => (Current.MainWindow as MainWindow)?.ReportError(
+                "Unexpected error: " + firstLine + " (details in copy-crash.log and the Windows Application event log, source OBRENIX)"));
         }
         catch { }
     }

@@ -50,7 +50,7 @@ static class ServiceSetup
     if (Run("sc.exe", "query", "ObrenixFifo") != 0) return 0;             // not installed
     Run("sc.exe", "stop", "ObrenixFifo");
     // Wait for the stopped service's process to exit before deleting the service.
-    for (int i = 0; i < 40 && Process.GetProcessesByName("obrenix-fifo").Any(p => p.Id != Environment.ProcessId); i++)
+    for (int i = 0; i < 40 && Process.GetProcessesByName("obrenix-fifo").Count(p => { using (p) return p.Id != Environment.ProcessId; }) > 0; i++)
       Thread.Sleep(250);
     return Run("sc.exe", "delete", "ObrenixFifo");
   }
