@@ -5,6 +5,7 @@ using Microsoft.Win32;
 
 namespace Obrenix.Gui;
 
+/// <summary>The backup and compress jobs, the zip, 7z, tar and self-extracting writers, and extraction of foreign archives.</summary>
 public partial class MainWindow : Window
 {
     // ------------------------------------------------------------- backup

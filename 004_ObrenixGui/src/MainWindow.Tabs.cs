@@ -16,6 +16,7 @@ using Microsoft.Win32;
 
 namespace Obrenix.Gui;
 
+/// <summary>The MCP tab, the update check, and the Compress and Backup tabs' choices.</summary>
 public partial class MainWindow : Window
 {
     /// <summary>Asks each broker port on this machine for its status and shows one line per connected client.</summary>

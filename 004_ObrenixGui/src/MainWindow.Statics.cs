@@ -10,6 +10,7 @@ using System.Windows.Controls;
 
 namespace Obrenix.Gui;
 
+/// <summary>The static state the partial files share, and a folder node of an archive listing.</summary>
 public partial class MainWindow : Window
 {
     // Every port a host server could be on: the default, or a consecutive one per instance.
