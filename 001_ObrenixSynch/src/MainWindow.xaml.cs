@@ -260,8 +260,8 @@ public partial class MainWindow : Window
     private bool Shows(Row r) => ViewBox.SelectedIndex switch
     {
         1 => r.IsDifference,
-        2 => r.IsUp || r.State == 1 || (r.IsDir && r.Missing > 0 && r.InSource),
-        3 => r.IsUp || r.State == 2 || (r.IsDir && r.Missing > 0 && r.InTarget),
+        2 => r.IsUp || r.State == Row.SourceOnly || (r.IsDir && r.Missing > 0 && r.InSource),
+        3 => r.IsUp || r.State == Row.TargetOnly || (r.IsDir && r.Missing > 0 && r.InTarget),
         _ => true,
     };
 
@@ -677,7 +677,7 @@ public partial class MainWindow : Window
 
         // Plan mode 2 is the F5 copy; the plan is held by the handle and is what RunJob then
         // applies.
-        using var plan = Native.Plan(_h, 2, string.Join("\n", rels), out string perr);
+        using var plan = Native.Plan(_h, Native.ModeCopySelected, string.Join("\n", rels), out string perr);
         if (plan is null) { ReportError(perr); return; }
         var p = plan.RootElement;
         ulong copy = p.GetProperty("copyFiles").GetUInt64();
@@ -781,7 +781,7 @@ public partial class MainWindow : Window
         if (_busy || _jobRunning || !await EnsureCompared()) return;
         // Plan mode 0 is the full Synch; a null plan means the Synch is refused and is shown both
         // in the status line and in a box.
-        using var plan = Native.Plan(_h, 0, "", out string perr);
+        using var plan = Native.Plan(_h, Native.ModeSynch, "", out string perr);
         if (plan is null)
         {
             ReportError(perr);
@@ -837,7 +837,7 @@ public partial class MainWindow : Window
 
     private async Task Restore(List<string> selection)
     {
-        using var plan = Native.Plan(_h, 1, string.Join("\n", selection), out string perr);
+        using var plan = Native.Plan(_h, Native.ModeRestore, string.Join("\n", selection), out string perr);
         if (plan is null) { ReportError(perr); return; }
         // Only actions 0 (copy) and 1 (replace) are offered; restore never deletes.
         var items = plan.RootElement.GetProperty("items").EnumerateArray()
@@ -861,7 +861,7 @@ public partial class MainWindow : Window
             return;
         }
         // The dialog's plan replaces the previous one.
-        using (var final = Native.Plan(_h, 1, string.Join("\n", chosen), out perr))
+        using (var final = Native.Plan(_h, Native.ModeRestore, string.Join("\n", chosen), out perr))
         {
             if (final is null) { ReportError(perr); return; }
             await RunJob("Repair / restore", keep: "", noDelete: true);

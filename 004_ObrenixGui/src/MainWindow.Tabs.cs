@@ -286,10 +286,10 @@ public partial class MainWindow : Window
         _syncingFormat = true;
         var p = ArchiveOut.Text.Trim();
         var fromExt = Native.TarFormatFromName(p);
-        // The extension decides the index: .zip 1, .7z 2, .exe 3, a tar code of 6 gives 5 and any
-        // other nonzero tar code gives 4, else 0 (.obrenix). The order matters, because the zip, 7z
+        // The extension decides the index: .zip 1, .7z 2, .exe 3, tar.xz 5 and any other tar
+        // format 4, else 0 (.obrenix). The order matters, because the zip, 7z
         // and exe checks are made before the tar code is consulted.
-        FormatBox.SelectedIndex = IsZipPath(p) ? 1 : Is7zPath(p) ? 2 : IsSfxPath(p) ? 3 : fromExt == 6 ? 5 : fromExt == 5 ? 4 : fromExt != 0 ? 4 : 0;
+        FormatBox.SelectedIndex = IsZipPath(p) ? 1 : Is7zPath(p) ? 2 : IsSfxPath(p) ? 3 : fromExt == Native.FormatTarXz ? 5 : fromExt == Native.FormatTarGz ? 4 : fromExt != 0 ? 4 : 0;
         _syncingFormat = false;
     }
 
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
                      "|7z, for 7-Zip (*.7z)|*.7z|Self-extracting program (*.exe)|*.exe" +
                      "|tar.gz, for Linux and macOS (*.tar.gz)|*.tar.gz|tar.xz, smaller (*.tar.xz)|*.tar.xz",
             FileName = ArchiveOut.Text,
-            FilterIndex = IsZipPath(current) ? 2 : Is7zPath(current) ? 3 : IsSfxPath(current) ? 4 : tarFormat == 6 ? 6 : tarFormat != 0 ? 5 : 1,
+            FilterIndex = IsZipPath(current) ? 2 : Is7zPath(current) ? 3 : IsSfxPath(current) ? 4 : tarFormat == Native.FormatTarXz ? 6 : tarFormat != 0 ? 5 : 1,
         };
         if (dlg.ShowDialog(this) == true) ArchiveOut.Text = dlg.FileName;
     }

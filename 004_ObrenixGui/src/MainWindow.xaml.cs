@@ -278,10 +278,9 @@ public partial class MainWindow : Window
             or "/to7z" or "-to7z" && File.Exists(args[1]))
         {
             var archive = args[1];
-            // The format codes are 2 for zip, 3 for 7z, 5 for tgz, and 6 for every other verb in
-            // this branch, which is txz.
-            var fmt = verb is "/tozip" or "-tozip" ? 2 : verb is "/to7z" or "-to7z" ? 3
-                    : verb is "/totgz" or "-totgz" ? 5 : 6;
+            // Every other verb in this branch is txz.
+            var fmt = verb is "/tozip" or "-tozip" ? Native.FormatZip : verb is "/to7z" or "-to7z" ? Native.FormatSevenZ
+                    : verb is "/totgz" or "-totgz" ? Native.FormatTarGz : Native.FormatTarXz;
             await ConvertFromObrenixAsync(archive, fmt);
             return;
         }

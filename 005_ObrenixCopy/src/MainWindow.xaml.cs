@@ -1080,7 +1080,7 @@ public partial class MainWindow : Window
                 Append((choice & 3) == 2
                     ? "Overwriting every existing file."
                     : "Updating: older files are overwritten, identical and newer ones left as they are.");
-            if ((choice & 4) != 0)
+            if ((choice & Native.ConfirmDelete) != 0)
                 Append($"Sync: {plan.Remove + plan.RemoveDirs} file(s) and folder(s) the source does not have will be deleted once every file is copied.");
             else if (choice != 0 && plan.Remove + plan.RemoveDirs > 0)
                 Append("Sync: nothing will be deleted (not ticked).");

@@ -269,8 +269,8 @@ internal static class PinDialog
         panel.Children.Add(Buttons(dlg, ok));
         dlg.Content = panel;
         // Closing the window or pressing Cancel both give a non-true result, which maps to 0.
-        if (dlg.ShowDialog() != true) return 0;
-        return overwrite.IsChecked == true ? 2 : 1;
+        if (dlg.ShowDialog() != true) return Native.ConfirmCancel;
+        return overwrite.IsChecked == true ? Native.ConfirmOverwrite : Native.ConfirmContinue;
     }
 
     /// Sync with backup. Folders only mirror each other when the user asks, so
@@ -366,10 +366,10 @@ internal static class PinDialog
         del.Unchecked += (_, _) => ok.Content = "Continue";
         panel.Children.Add(Buttons(dlg, ok));
         dlg.Content = panel;
-        if (dlg.ShowDialog() != true) return 0;
+        if (dlg.ShowDialog() != true) return Native.ConfirmCancel;
         // Bits combine: 1 = copy only, 2 = overwrite everything, and 4 is added on top. Overwrite
         // plus delete returns 6. 0 is returned only on cancel.
-        return (overwrite.IsChecked == true ? 2 : 1) | (del.IsChecked == true ? 4 : 0);
+        return (overwrite.IsChecked == true ? Native.ConfirmOverwrite : Native.ConfirmContinue) | (del.IsChecked == true ? Native.ConfirmDelete : 0);
     }
 
     /// <summary>

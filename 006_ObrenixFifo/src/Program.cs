@@ -28,7 +28,7 @@ static partial class Program
     if (args.Contains("--help") || args.Contains("-h") || args.Contains("/?"))
     {
       Console.WriteLine("obrenix-fifo [--data <dir>] | --install | --uninstall\n" +
-        $"Job queue for OBRENIX on 127.0.0.1:{48629}; web page http://127.0.0.1:{WebPort}/");
+        $"Job queue for OBRENIX on 127.0.0.1:{JobListener.Port}; web page http://127.0.0.1:{WebPort}/");
       return 0;
     }
 

@@ -8,5 +8,5 @@ internal sealed class ServerOptions
     /// Null turns the premium check off, and queuing stays on.
     /// </summary>
     public string? ObrenixPath;   // engine path for the premium check
-    public int WebPort = 48631;
+    public int WebPort = Program.WebPort;
 }
