@@ -621,7 +621,7 @@ public partial class MainWindow : Window
                 Delete_Click(this, e);
                 break;
             case Key.Enter when commander:
-                if ((_focusSide == 0 ? SourceList : TargetList).SelectedItem is Row r2) Open(r2);
+                if ((_focusSide == 0 ? SourceList : TargetList).SelectedItem is Row row) Open(row);
                 break;
             case Key.Back when commander:
                 GoUp();

@@ -243,7 +243,7 @@ static class Program
         try
         {
             // Always clear first, so a leftover entry pointing at an older path does not stay.
-            var do_ = ClaudeCode("mcp", "remove", "--scope", "user", "obrenix");
+            var removed = ClaudeCode("mcp", "remove", "--scope", "user", "obrenix");
             if (add)
             {
                 var done = ClaudeCode("mcp", "add", "--scope", "user", "obrenix", "--", commandPath);
@@ -252,7 +252,7 @@ static class Program
             }
             else
             {
-                Console.WriteLine(do_.StartsWith("ok") ? "Removed from Claude Code." :
+                Console.WriteLine(removed.StartsWith("ok") ? "Removed from Claude Code." :
                     "Claude Code: nothing to remove or the 'claude' command is not installed.");
             }
         }
@@ -1480,10 +1480,10 @@ static class Program
         try
         {
             var buffer = new StringBuilder(1024);
-            var short8 = GetShortPathNameW(path, buffer, (uint)buffer.Capacity);
+            var length = GetShortPathNameW(path, buffer, (uint)buffer.Capacity);
             // A zero result means failure, and one at or past the capacity means the buffer was
             // too small; both fall back to the long path.
-            if (short8 > 0 && short8 < buffer.Capacity && !buffer.ToString().Contains(' ')) return buffer.ToString();
+            if (length > 0 && length < buffer.Capacity && !buffer.ToString().Contains(' ')) return buffer.ToString();
         }
         catch { }
         return path;

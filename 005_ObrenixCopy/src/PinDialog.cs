@@ -167,8 +167,8 @@ internal static class PinDialog
         });
         var box = new PasswordBox { Margin = new Thickness(0, 2, 0, 8), FontSize = 15 };
         panel.Children.Add(box);
-        var remember2 = new CheckBox { Content = "Remember this PIN for " + machine, IsChecked = true };
-        panel.Children.Add(remember2);
+        var rememberBox = new CheckBox { Content = "Remember this PIN for " + machine, IsChecked = true };
+        panel.Children.Add(rememberBox);
         panel.Children.Add(new TextBlock
         {
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0),
@@ -182,7 +182,7 @@ internal static class PinDialog
         bool accepted = dlg.ShowDialog() == true && box.Password.Length > 0;
         pin = box.Password;
         // The checkbox starts ticked, so remembering is the default unless the user clears it.
-        remember = remember2.IsChecked == true;
+        remember = rememberBox.IsChecked == true;
         return accepted;
     }
 

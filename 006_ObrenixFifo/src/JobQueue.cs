@@ -35,13 +35,12 @@ internal sealed class JobQueue
     {
         lock (_lock)
         {
-            // Holds the previous state, so cancelling happens only on a switch from on to off, not
-            // when off is set again.
-            var changed = QueueEnabled;
+            // Cancelling happens only on a switch from on to off, not when off is set again.
+            var wasEnabled = QueueEnabled;
             QueueEnabled = on;
             // ToList copies the set first, because CancelLocked removes jobs from _queued while it
             // runs.
-            if (changed && !on)
+            if (wasEnabled && !on)
                 foreach (var job in _queued.Concat(_running).ToList())
                     CancelLocked(job, "trial ended");
             Schedule();
