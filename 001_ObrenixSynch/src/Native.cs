@@ -125,9 +125,8 @@ internal static class Native
 
     public static string Preset(string name)
     {
-        string e;
         // Failures are swallowed here, so an unknown or failing preset reads as empty text.
-        return Fill((b, n) => mc_synch_preset(name, b!, n), out e) ?? "";
+        return Fill((b, n) => mc_synch_preset(name, b!, n), out _) ?? "";
     }
 
     private static JsonDocument? Parse(string? text, ref string error)

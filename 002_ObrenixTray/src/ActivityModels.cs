@@ -66,10 +66,8 @@ internal sealed class FifoClient : IDisposable
 
     public FifoClient()
     {
-        var http = new HttpClient(new HttpClientHandler { UseProxy = false });
         // Two seconds bounds how long one request can hold up the once-a-second loop.
-        http.Timeout = TimeSpan.FromSeconds(2);
-        _http = http;
+        _http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(2) };
         _stop = new CancellationTokenSource();
         _processes = [];
     }

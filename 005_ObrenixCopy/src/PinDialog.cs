@@ -41,7 +41,7 @@ internal static class PinDialog
     /// </summary>
     private static Window Frame(Window owner, string title)
     {
-        var dlg = new Window
+        return new Window
         {
             Title = title, Owner = owner, Width = 440,
             SizeToContent = SizeToContent.Height,
@@ -50,7 +50,6 @@ internal static class PinDialog
             FontFamily = owner.FontFamily, FontSize = owner.FontSize,
             ShowInTaskbar = false,
         };
-        return dlg;
     }
 
     private static StackPanel Buttons(Window dlg, Button ok)
