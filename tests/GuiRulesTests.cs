@@ -2,7 +2,7 @@ using Obrenix.Gui;
 
 namespace Obrenix.Tests;
 
-/// <summary>The rules 004's compress, extract and buying jobs rest on; nothing here calls the core.</summary>
+/// <summary>The rules obrenix-gui's compress, extract and buying jobs rest on; nothing here calls the core.</summary>
 public class GuiRulesTests
 {
     [Theory]

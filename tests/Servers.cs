@@ -27,8 +27,8 @@ static class Built
     public static string Program(string folder, string name) =>
         Path.Combine(Root, folder, "bin", Config, "net10.0", name);
 
-    public static string Fifo => Program("006_ObrenixFifo", "obrenix-fifo");
-    public static string Mcp => Program("003_ObrenixMcp", "obrenix-mcp");
+    public static string Fifo => Program("ObrenixFifo", "obrenix-fifo");
+    public static string Mcp => Program("ObrenixMcp", "obrenix-mcp");
     public static string ObrenixStub => Path.Combine(Root, "stubs", "obrenix", "bin", Config, "net10.0", "obrenix");
     public static string ClaudeStubFolder => Path.Combine(Root, "stubs", "claude", "bin", Config, "net10.0");
 
