@@ -29,17 +29,17 @@ static class ServiceSetup
     Run("icacls", dataFolder, "/grant", LocalServiceSid + ":(OI)(CI)M");
     // A service that already exists is removed first, so "sc create" does not fail on a duplicate
     // name.
-    if (Run("sc.exe", "query", "ObrenixFifo") == 0) Uninstall();     // re-install: no duplicate names
+    if (Run("sc.exe", "query", Program.ServiceName) == 0) Uninstall();     // re-install: no duplicate names
     // "sc.exe" expects each option name with its trailing "=" and the value as separate arguments;
     // the quotes keep a path with spaces intact.
-    int rc = Run("sc.exe", "create", "ObrenixFifo", "binPath=", "\"" + exe + "\"", "start=", "auto",
-      "obj=", "NT AUTHORITY\\LocalService", "DisplayName=", "OBRENIX FIFO Server");
+    int rc = Run("sc.exe", "create", Program.ServiceName, "binPath=", "\"" + exe + "\"", "start=", "auto",
+      "obj=", "NT AUTHORITY\\LocalService", "DisplayName=", Program.DisplayName);
     if (rc != 0) return rc;
-    Run("sc.exe", "description", "ObrenixFifo", "Queues OBRENIX jobs so they take turns with the processor, USB disks, network shares and the network; " +
+    Run("sc.exe", "description", Program.ServiceName, "Queues OBRENIX jobs so they take turns with the processor, USB disks, network shares and the network; " +
       $"shows them at http://127.0.0.1:{Program.WebPort}/ and keeps an audit log.");
     // Restarts after 5 s, 5 s, then 60 s; the failure count resets after 86400 s, one day.
-    Run("sc.exe", "failure", "ObrenixFifo", "reset=", "86400", "actions=", "restart/5000/restart/5000/restart/60000");
-    Run("sc.exe", "start", "ObrenixFifo");
+    Run("sc.exe", "failure", Program.ServiceName, "reset=", "86400", "actions=", "restart/5000/restart/5000/restart/60000");
+    Run("sc.exe", "start", Program.ServiceName);
     return 0;
   }
 
@@ -47,12 +47,12 @@ static class ServiceSetup
   {
     if (!OperatingSystem.IsWindows()) return 1;
     // "sc query" exits non-zero when the service is missing, which counts as already uninstalled.
-    if (Run("sc.exe", "query", "ObrenixFifo") != 0) return 0;             // not installed
-    Run("sc.exe", "stop", "ObrenixFifo");
+    if (Run("sc.exe", "query", Program.ServiceName) != 0) return 0;             // not installed
+    Run("sc.exe", "stop", Program.ServiceName);
     // Wait for the stopped service's process to exit before deleting the service.
     for (int i = 0; i < 40 && Process.GetProcessesByName("obrenix-fifo").Count(p => { using (p) return p.Id != Environment.ProcessId; }) > 0; i++)
       Thread.Sleep(250);
-    return Run("sc.exe", "delete", "ObrenixFifo");
+    return Run("sc.exe", "delete", Program.ServiceName);
   }
 
   private static int Run(String file, params String[] args)

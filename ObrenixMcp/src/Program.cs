@@ -375,12 +375,12 @@ static class Program
             if (File.Exists(candidate)) return _obrenix = candidate;
         foreach (var folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
         {
-            var onPath = Path.Combine(folder.Trim(), OperatingSystem.IsWindows() ? "obrenix.exe" : "obrenix");
+            var onPath = Path.Combine(folder.Trim(), exe);
             if (File.Exists(onPath)) return _obrenix = onPath;
         }
         // The bare name is left to the OS search when nothing is found; a start failure is then
         // reported by RunObrenix.
-        return _obrenix = OperatingSystem.IsWindows() ? "obrenix.exe" : "obrenix";
+        return _obrenix = exe;
     }
 
     /// Runs obrenix and returns its exit code and combined output. Standard error carries progress,
